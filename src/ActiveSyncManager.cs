@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using DILib;
-using msclr.enums;
 using System.Threading;
 using System.Drawing;
 

@@ -8,6 +8,11 @@ namespace DILibClr
 	{
         unsafe private  DILib.ActiveSyncSpawn* m_pclsSpawn;
 
+        unsafe private void Cleanup ()
+        {
+            Module1.delete (m_pclsSpawn);
+        }
+
         #region IDisposable Members
 
         /// <summary>

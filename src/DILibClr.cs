@@ -1,6 +1,9 @@
 namespace DILibClr
 {
   using System;
+  using System.Collections.Generic;
+  using System.Diagnostics;
+  using System.IO;
   using System.Runtime.InteropServices;
 
   public partial class FileInf : IDisposable
@@ -206,6 +209,10 @@ namespace DILibClr
       // Nothing is left for a finalizer once native memory has been released here.
       GC.SuppressFinalize(this);
     }
+    private unsafe void FreeNative()
+    {
+      Module1.delete(m_pstcFileInf);
+    }
     private unsafe DILib.FileInf* m_pstcFileInf;
     public enum AccessMode
     {
@@ -266,6 +273,10 @@ namespace DILibClr
     {
       Dispose(true);
       GC.SuppressFinalize(this);
+    }
+    private unsafe void FreeNative()
+    {
+      Module1.delete(m_pstcFileFind);
     }
     private unsafe DILib.FileFind* m_pstcFileFind;
   }
@@ -346,6 +357,178 @@ namespace DILibClr
     {
       return RenameFile(strSrc, strDst, strExcludeList, null);
     }
+    /// <summary>
+    /// Deletes the files of strPath and, with eDEEP, its folders with all they hold; strPath stays.
+    /// Items named in strExcludeList (';' between names, any case) are left alone.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    public virtual bool ClearDirectory(string strPath, FileSys.DeleteMode eDepth, string strExcludeList, IProgress clsProgress)
+    {
+      return ForEachItem(strPath, clsProgress, delegate
+      {
+        return ListItems(strPath, eDepth == FileSys.DeleteMode.eDEEP, false, strExcludeList);
+      }, delegate(string strItem)
+      {
+        if (Directory.Exists(strItem))
+        {
+          Directory.Delete(strItem, true);
+        }
+        else
+        {
+          System.IO.File.Delete(strItem);
+        }
+      });
+    }
+    /// <summary>
+    /// Clears strPath, then deletes it; where anything is left in it, it stays and that is a failure.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    public virtual bool DeleteDirectory(string strPath, FileSys.DeleteMode eDepth, string strExcludeList, IProgress clsProgress)
+    {
+      bool bOk = ClearDirectory(strPath, eDepth, strExcludeList, clsProgress);
+      try
+      {
+        Directory.Delete(strPath, false);
+      }
+      catch (Exception ex)
+      {
+        Debug.WriteLine(ex);
+        bOk = false;
+      }
+      return bOk;
+    }
+    [return: MarshalAs(UnmanagedType.U1)]
+    public virtual bool DeleteFile(string strPath, string strExcludeList, IProgress clsProgress)
+    {
+      return ForEachItem(strPath, clsProgress, delegate { return ListFile(strPath, strExcludeList); }, delegate(string strItem)
+      {
+        if (!System.IO.File.Exists(strItem))
+        {
+          throw new FileNotFoundException(strItem);
+        }
+        System.IO.File.Delete(strItem);
+      });
+    }
+    /// <summary>
+    /// Overwrites strDst.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    public virtual bool CopyFile(string strSrc, string strDst, string strExcludeList, IProgress clsProgress)
+    {
+      return ForEachItem(strSrc, clsProgress, delegate { return ListFile(strSrc, strExcludeList); }, delegate(string strItem)
+      {
+        System.IO.File.Copy(strItem, strDst, true);
+      });
+    }
+    [return: MarshalAs(UnmanagedType.U1)]
+    public virtual bool RenameFile(string strSrc, string strDst, string strExcludeList, IProgress clsProgress)
+    {
+      return ForEachItem(strSrc, clsProgress, delegate { return ListFile(strSrc, strExcludeList); }, delegate(string strItem)
+      {
+        System.IO.File.Move(strItem, strDst);
+      });
+    }
+    /// <summary>
+    /// Copies the files of strSrc into strDst, making it where needed, and with eDEEP its folders all
+    /// the way down.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    public virtual bool CopyDir(string strSrc, string strDst, FileSys.RecurseDepth eDepth, string strExcludeList, IProgress clsProgress)
+    {
+      bool bDeep = eDepth == FileSys.RecurseDepth.eDEEP;
+      return ForEachItem(strSrc, clsProgress, delegate
+      {
+        List<string> lstItems = ListItems(strSrc, bDeep, bDeep, strExcludeList);
+        Directory.CreateDirectory(strDst);
+        return lstItems;
+      }, delegate(string strItem)
+      {
+        string strTo = Path.Combine(strDst, strItem.Substring(strSrc.Length).TrimStart(Path.DirectorySeparatorChar));
+        if (Directory.Exists(strItem))
+        {
+          Directory.CreateDirectory(strTo);
+        }
+        else
+        {
+          System.IO.File.Copy(strItem, strTo, true);
+        }
+      });
+    }
+    /// <summary>
+    /// Handles each item that fnList gives and reports the percentage done before each; 100 at the
+    /// end. False where the list or an item fails.
+    /// </summary>
+    private static bool ForEachItem(string strPath, IProgress clsProgress, Func<List<string>> fnList, Action<string> fnItem)
+    {
+      bool bOk = true;
+      List<string> lstItems = new List<string>();
+      try
+      {
+        lstItems = fnList();
+      }
+      catch (Exception ex)
+      {
+        Debug.WriteLine(ex);
+        bOk = false;
+      }
+      for (int i = 0; i < lstItems.Count; i++)
+      {
+        if (clsProgress != null)
+        {
+          clsProgress.OnSetProgress(i * 100 / lstItems.Count, lstItems[i]);
+        }
+        try
+        {
+          fnItem(lstItems[i]);
+        }
+        catch (Exception ex)
+        {
+          Debug.WriteLine(ex);
+          bOk = false;
+        }
+      }
+      if (clsProgress != null)
+      {
+        clsProgress.OnSetProgress(100, strPath);
+      }
+      return bOk;
+    }
+    /// <summary>
+    /// The files of strPath, with bFolders its folders too, each folder followed by what it holds
+    /// where bDeep; names in strExcludeList are left out.
+    /// </summary>
+    private static List<string> ListItems(string strPath, bool bFolders, bool bDeep, string strExcludeList)
+    {
+      List<string> lstItems = new List<string>();
+      foreach (string strItem in Directory.GetFileSystemEntries(strPath))
+      {
+        bool bFolder = Directory.Exists(strItem);
+        if ((bFolders || !bFolder) && ListFile(strItem, strExcludeList).Count > 0)
+        {
+          lstItems.Add(strItem);
+          if (bFolder && bDeep)
+          {
+            lstItems.AddRange(ListItems(strItem, bFolders, bDeep, strExcludeList));
+          }
+        }
+      }
+      return lstItems;
+    }
+    /// <summary>
+    /// strPath alone, or nothing where strExcludeList names it.
+    /// </summary>
+    private static List<string> ListFile(string strPath, string strExcludeList)
+    {
+      List<string> lstItems = new List<string>();
+      if (Array.FindIndex(strExcludeList.Split(';'), delegate(string strName)
+        {
+          return string.Equals(strName, Path.GetFileName(strPath), StringComparison.OrdinalIgnoreCase);
+        }) < 0)
+      {
+        lstItems.Add(strPath);
+      }
+      return lstItems;
+    }
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
       if (disposing)
@@ -390,6 +573,10 @@ namespace DILibClr
     {
       Dispose(true);
       GC.SuppressFinalize(this);
+    }
+    private unsafe void FreeNative()
+    {
+      Module1.delete(m_pclsFile);
     }
     private unsafe DILib.File* m_pclsFile;
   }
@@ -465,6 +652,14 @@ namespace DILibClr
 
     public class ProcessInfo : IDisposable
     {
+      /// <summary>
+      /// Allocates 552 bytes: eight 4-byte fields, 256 UTF-16 chars of ExeFile at offset 32, then two
+      /// 4-byte fields at 544 and 548.
+      /// </summary>
+      public unsafe ProcessInfo()
+      {
+        m_pstcProcInf = (DIProcessInfo*)Module1.@new(552u);
+      }
       private unsafe void FreeNative()
       {
         // Releases the native struct with the native delete, so the pointer must come from the
@@ -558,6 +753,13 @@ namespace DILibClr
 
     public class SpawnInfo : IDisposable
     {
+      /// <summary>
+      /// Allocates 652 bytes: 256 UTF-16 chars of ExePath at offset 140 end the native struct.
+      /// </summary>
+      public unsafe SpawnInfo()
+      {
+        m_pstcInf = (DISpawnInfo*)Module1.@new(652u);
+      }
       private unsafe void FreeNative()
       {
         // Releases the native struct with the native delete, so the pointer must come from the

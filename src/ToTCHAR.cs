@@ -12,6 +12,24 @@ namespace DILibClr
     {
         #region Public Functions
         /// <summary>
+        /// Keeps a wide and a narrow native copy of strTxt until Dispose.
+        /// </summary>
+        unsafe public ToTCHAR (string strTxt)
+        {
+            m_stcContext = new msclr.interop.marshal_context ();
+            m_pszWTxt = m_stcContext.marshal_as_wchar (strTxt);
+            m_pszCTxt = m_stcContext.marshal_as_char (strTxt);
+        }
+
+        /// <summary>
+        /// The wide text pointer, as the implicit operator gives it.
+        /// </summary>
+        unsafe public char* op_Implicit ()
+        {
+            return m_pszWTxt;
+        }
+
+        /// <summary>
         /// Wide text pointer for native calls.
         /// </summary>
         unsafe public static implicit operator char* (ToTCHAR arg)
