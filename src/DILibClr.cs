@@ -503,7 +503,7 @@ namespace DILibClr
       foreach (string strItem in Directory.GetFileSystemEntries(strPath))
       {
         bool bFolder = Directory.Exists(strItem);
-        if ((bFolders || !bFolder) && ListFile(strItem, strExcludeList).Count > 0)
+        if ((bFolders || !bFolder) && !IsExcluded(strItem, strExcludeList))
         {
           lstItems.Add(strItem);
           if (bFolder && bDeep)
@@ -520,14 +520,21 @@ namespace DILibClr
     private static List<string> ListFile(string strPath, string strExcludeList)
     {
       List<string> lstItems = new List<string>();
-      if (Array.FindIndex(strExcludeList.Split(';'), delegate(string strName)
-        {
-          return string.Equals(strName, Path.GetFileName(strPath), StringComparison.OrdinalIgnoreCase);
-        }) < 0)
+      if (!IsExcluded(strPath, strExcludeList))
       {
         lstItems.Add(strPath);
       }
       return lstItems;
+    }
+    /// <summary>
+    /// Whether strExcludeList (';' between names) holds the name of strPath, in any case.
+    /// </summary>
+    private static bool IsExcluded(string strPath, string strExcludeList)
+    {
+      return Array.FindIndex(strExcludeList.Split(';'), delegate(string strName)
+      {
+        return string.Equals(strName, Path.GetFileName(strPath), StringComparison.OrdinalIgnoreCase);
+      }) >= 0;
     }
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
