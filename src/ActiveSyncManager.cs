@@ -262,7 +262,10 @@ namespace DILibClr
 
             if (CaptureScreen (out abyImage))
             {
-                clsImage = new Bitmap (ImageOps.FromByteArray(abyImage));
+                using (Image clsDecoded = ImageOps.FromByteArray (abyImage))
+                {
+                    clsImage = new Bitmap (clsDecoded);
+                }
 
                 // The image is decoded a second time because the drawing copy below needs its own
                 // source bitmap.
@@ -276,8 +279,11 @@ namespace DILibClr
                 Rectangle srcRect = new Rectangle(0, 0, clsBmp.Width, clsBmp.Height);
 
                 clsG.DrawImage (clsBmp, destRect, srcRect, GraphicsUnit.Pixel);
+                clsG.Dispose ();
+                clsBmp.Dispose ();
 
-                // This replaces the first decoded bitmap as the result.
+                // This replaces the first decoded bitmap as the result, which is released.
+                clsImage.Dispose ();
                 clsImage = clsBmpOut;
             }
 

@@ -672,6 +672,7 @@ namespace DILibClr
         // Releases the native struct with the native delete, so the pointer must come from the
         // matching native new.
         Module1.delete((void*)m_pstcProcInf);
+        m_pstcProcInf = null;
       }
       protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
       {
@@ -736,9 +737,9 @@ namespace DILibClr
         {
           using (ToTCHAR tchar = new ToTCHAR(value))
           {
-            // The copy is bounded to the 256-char ExeFile field, which keeps writes below offset
-            // 544.
-            Module1.wcsncpy_s((char*)((byte*)m_pstcProcInf + 32), 256u, tchar.op_Implicit(), 256u);
+            // At most 255 chars are copied, leaving the 256-char ExeFile field room for its
+            // terminator, which keeps writes below offset 544.
+            Module1.wcsncpy_s((char*)((byte*)m_pstcProcInf + 32), 256u, tchar.op_Implicit(), 255u);
           }
         }
       }
@@ -772,6 +773,7 @@ namespace DILibClr
         // Releases the native struct with the native delete, so the pointer must come from the
         // matching native new.
         Module1.delete((void*)m_pstcInf);
+        m_pstcInf = null;
       }
       protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
       {
@@ -809,8 +811,9 @@ namespace DILibClr
         {
           using (ToTCHAR tchar = new ToTCHAR(value))
           {
-            // The copy is bounded to the 256-char ExePath field at offset 140.
-            Module1.wcsncpy_s((char*)((byte*)m_pstcInf + 140), 256u, tchar.op_Implicit(), 256u);
+            // At most 255 chars are copied, leaving the 256-char ExePath field at offset 140 room
+            // for its terminator.
+            Module1.wcsncpy_s((char*)((byte*)m_pstcInf + 140), 256u, tchar.op_Implicit(), 255u);
           }
         }
       }
@@ -832,6 +835,7 @@ namespace DILibClr
       {
         // Frees the buffer allocated in the constructor with the matching native delete.
         Module1.delete((void*)m_pstcWinInfo);
+        m_pstcWinInfo = null;
       }
       protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
       {
@@ -864,9 +868,9 @@ namespace DILibClr
         {
           using (ToTCHAR tchar = new ToTCHAR(value))
           {
-            // The copy is bounded to the 256-char label field that starts at offset 8 and runs to
-            // byte 520.
-            Module1.wcsncpy_s((char*)((byte*)m_pstcWinInfo + 8), 256u, tchar.op_Implicit(), 256u);
+            // At most 255 chars are copied, leaving room for the terminator in the 256-char label
+            // field that starts at offset 8 and runs to byte 520.
+            Module1.wcsncpy_s((char*)((byte*)m_pstcWinInfo + 8), 256u, tchar.op_Implicit(), 255u);
           }
         }
       }

@@ -41,15 +41,21 @@ public static unsafe class Module1
     }
 
     /// <summary>
-    /// Copies at most nCount chars of pszSrc and never writes past nDstSize chars, terminator
-    /// included; a null pszSrc leaves pszDst empty.
+    /// Copies at most nCount chars of pszSrc; a null pszSrc leaves pszDst empty. Like the C
+    /// runtime's invalid-parameter handler, it empties pszDst and throws when the copy and its
+    /// terminator don't fit in nDstSize chars.
     /// </summary>
     public static void wcsncpy_s (char* pszDst, uint nDstSize, char* pszSrc, uint nCount)
     {
         uint i = 0;
 
-        while (pszSrc != null && i < nCount && i + 1 < nDstSize && pszSrc[i] != '\0')
+        while (pszSrc != null && i < nCount && pszSrc[i] != '\0')
         {
+            if (i + 1 >= nDstSize)
+            {
+                pszDst[0] = '\0';
+                throw new ArgumentException ("wcsncpy_s: the buffer is too small");
+            }
             pszDst[i] = pszSrc[i];
             i++;
         }

@@ -7,6 +7,10 @@ using Xunit;
 /// </summary>
 public class RecordTests
 {
+    /// <summary>
+    /// A long string is cut to fit with its terminator, and a second Dispose (here the using
+    /// block's) frees nothing twice.
+    /// </summary>
     [Fact]
     public void RapiRecordsKeepTheirFields ()
     {
@@ -22,6 +26,7 @@ public class RecordTests
             Assert.Equal (8u, clsProc.Flags);
             Assert.Equal (0x10000u, clsProc.ExeBaseAddress);
             Assert.Equal (3u, clsProc.AccessKey);
+            clsProc.Dispose ();
         }
         using (Rapi.SpawnInfo clsSpawn = new Rapi.SpawnInfo ())
         {
@@ -29,6 +34,7 @@ public class RecordTests
             clsSpawn.ExePath = @"\Windows\calc.exe";
             Assert.Equal (@"\Windows\calc.exe", clsSpawn.ExePath);
             Assert.Equal (5u, clsSpawn.ErrorCode);
+            clsSpawn.Dispose ();
         }
         using (Rapi.WinInfo clsWin = new Rapi.WinInfo ())
         {
@@ -36,6 +42,7 @@ public class RecordTests
             clsWin.WindowLabel = strLong;
             Assert.Equal (255, clsWin.WindowLabel.Length);
             Assert.Equal (9u, clsWin.ProcessHandle);
+            clsWin.Dispose ();
         }
     }
 
