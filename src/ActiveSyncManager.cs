@@ -282,7 +282,8 @@ namespace DILibClr
                 clsG.Dispose ();
                 clsBmp.Dispose ();
 
-                // This replaces the first decoded bitmap as the result, which is released.
+                // The drawn copy replaces the first decoded bitmap as the result; that bitmap is
+                // released first.
                 clsImage.Dispose ();
                 clsImage = clsBmpOut;
             }
