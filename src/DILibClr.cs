@@ -739,7 +739,7 @@ namespace DILibClr
           {
             // At most 255 chars are copied, leaving the 256-char ExeFile field room for its
             // terminator, which keeps writes below offset 544.
-            Module1.wcsncpy_s((char*)((byte*)m_pstcProcInf + 32), 256u, tchar.op_Implicit(), 255u);
+            Module1.wcsncpy_s((char*)((byte*)m_pstcProcInf + 32), 256u, tchar, 255u);
           }
         }
       }
@@ -813,7 +813,7 @@ namespace DILibClr
           {
             // At most 255 chars are copied, leaving the 256-char ExePath field at offset 140 room
             // for its terminator.
-            Module1.wcsncpy_s((char*)((byte*)m_pstcInf + 140), 256u, tchar.op_Implicit(), 255u);
+            Module1.wcsncpy_s((char*)((byte*)m_pstcInf + 140), 256u, tchar, 255u);
           }
         }
       }
@@ -870,7 +870,7 @@ namespace DILibClr
           {
             // At most 255 chars are copied, leaving room for the terminator in the 256-char label
             // field that starts at offset 8 and runs to byte 520.
-            Module1.wcsncpy_s((char*)((byte*)m_pstcWinInfo + 8), 256u, tchar.op_Implicit(), 255u);
+            Module1.wcsncpy_s((char*)((byte*)m_pstcWinInfo + 8), 256u, tchar, 255u);
           }
         }
       }

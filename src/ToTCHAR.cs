@@ -22,14 +22,6 @@ namespace DILibClr
         }
 
         /// <summary>
-        /// The wide text pointer, as the implicit operator gives it.
-        /// </summary>
-        unsafe public char* op_Implicit ()
-        {
-            return m_pszWTxt;
-        }
-
-        /// <summary>
         /// Wide text pointer for native calls.
         /// </summary>
         unsafe public static implicit operator char* (ToTCHAR arg)
