@@ -671,7 +671,7 @@ namespace DILibClr
       {
         // Releases the native struct with the native delete, so the pointer must come from the
         // matching native new.
-        Module1.delete((void*)m_pstcProcInf);
+        Module1.delete(m_pstcProcInf);
         m_pstcProcInf = null;
       }
       protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -772,7 +772,7 @@ namespace DILibClr
       {
         // Releases the native struct with the native delete, so the pointer must come from the
         // matching native new.
-        Module1.delete((void*)m_pstcInf);
+        Module1.delete(m_pstcInf);
         m_pstcInf = null;
       }
       protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -834,7 +834,7 @@ namespace DILibClr
       private unsafe void FreeNative()
       {
         // Frees the buffer allocated in the constructor with the matching native delete.
-        Module1.delete((void*)m_pstcWinInfo);
+        Module1.delete(m_pstcWinInfo);
         m_pstcWinInfo = null;
       }
       protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -48,7 +48,7 @@ namespace DILibClr
         {
             if (m_stcContext != null)
             {
-                ((IDisposable)(m_stcContext)).Dispose ();
+                m_stcContext.Dispose ();
             }
         }
 
