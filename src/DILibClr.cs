@@ -639,7 +639,7 @@ namespace DILibClr
       // writable ints.
       return Module1.RapiGetScreenDimensions(Module1.RapiInstance(), rnWidth, rnHeight);
     }
-    public unsafe DILib.Rapi* op_Implicit()
+    public static unsafe implicit operator DILib.Rapi*(Rapi arg)
     {
       // Hands out the native instance behind RapiInstance(), not an object owned by this wrapper.
       return Module1.RapiInstance();
