@@ -21,7 +21,7 @@ namespace DILibClr
         /// </summary>
         unsafe public ActiveSyncManager ()
         {
-            m_pstcManager = (DILib.ActiveSyncManager*) Module1.@new ((uint) sizeof (DILib.ActiveSyncManager));
+            m_pstcManager = (DILib.ActiveSyncManager*) NativeMethods.@new ((uint) sizeof (DILib.ActiveSyncManager));
         }
 
         /// <summary>
@@ -36,11 +36,11 @@ namespace DILibClr
 
             abyImage = null;
 
-            if (Module1.ActiveSyncManagerCaptureScreen (m_pstcManager, &pbyImage, &nSize))
+            if (NativeMethods.ActiveSyncManagerCaptureScreen (m_pstcManager, &pbyImage, &nSize))
             {
                 abyImage = new Byte[nSize];
                 Marshal.Copy ((IntPtr) pbyImage, abyImage, 0, (int) nSize);
-                Module1.delete (pbyImage);
+                NativeMethods.delete (pbyImage);
             }
 
             return abyImage != null;
@@ -75,7 +75,7 @@ namespace DILibClr
 
                 fixed (byte* pbyBlock = &abyImage[nSent])
                 {
-                    if (!Module1.ActiveSyncManagerWriteFlash (m_pstcManager, (uint) nSent, pbyBlock, (uint) nLen))
+                    if (!NativeMethods.ActiveSyncManagerWriteFlash (m_pstcManager, (uint) nSent, pbyBlock, (uint) nLen))
                     {
                         eState = FlashState.eFLASH_ERR;
                         break;
@@ -105,7 +105,7 @@ namespace DILibClr
                 m_clsFlashThread.Join ();
             }
 
-            Module1.delete (m_pstcManager);
+            NativeMethods.delete (m_pstcManager);
             m_pstcManager = null;
         }
         #endregion Private Functionalty

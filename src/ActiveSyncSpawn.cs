@@ -10,7 +10,7 @@ namespace DILibClr
 
         unsafe private void Cleanup ()
         {
-            Module1.delete (m_pclsSpawn);
+            NativeMethods.delete (m_pclsSpawn);
         }
 
         #region IDisposable Members

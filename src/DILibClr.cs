@@ -211,7 +211,7 @@ namespace DILibClr
     }
     private unsafe void FreeNative()
     {
-      Module1.delete(m_pstcFileInf);
+      NativeMethods.delete(m_pstcFileInf);
     }
     private unsafe DILib.FileInf* m_pstcFileInf;
     public enum AccessMode
@@ -276,7 +276,7 @@ namespace DILibClr
     }
     private unsafe void FreeNative()
     {
-      Module1.delete(m_pstcFileFind);
+      NativeMethods.delete(m_pstcFileFind);
     }
     private unsafe DILib.FileFind* m_pstcFileFind;
   }
@@ -583,7 +583,7 @@ namespace DILibClr
     }
     private unsafe void FreeNative()
     {
-      Module1.delete(m_pclsFile);
+      NativeMethods.delete(m_pclsFile);
     }
     private unsafe DILib.File* m_pclsFile;
   }
@@ -602,47 +602,47 @@ namespace DILibClr
       // Every Rapi method forwards to the object returned by RapiInstance() and keeps no state of
       // its own. Connection state is therefore shared by all Rapi objects, and closing through one
       // affects the others.
-      return Module1.RapiOpenConnection(Module1.RapiInstance());
+      return NativeMethods.RapiOpenConnection(NativeMethods.RapiInstance());
     }
     public unsafe void CloseConnection()
     {
-      Module1.RapiCloseConnection(Module1.RapiInstance());
+      NativeMethods.RapiCloseConnection(NativeMethods.RapiInstance());
     }
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool WaitForConnection(int nMilliSec)
     {
       // nMilliSec is passed through unchanged. The returned bool tells whether the connection came
       // up within that time.
-      return Module1.RapiWaitForConnection(Module1.RapiInstance(), nMilliSec);
+      return NativeMethods.RapiWaitForConnection(NativeMethods.RapiInstance(), nMilliSec);
     }
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool IsConnected()
     {
-      return Module1.RapiIsConnected(Module1.RapiInstance());
+      return NativeMethods.RapiIsConnected(NativeMethods.RapiInstance());
     }
     public unsafe void SignalNoConnection()
     {
-      Module1.RapiSignalNoConnection(Module1.RapiInstance());
+      NativeMethods.RapiSignalNoConnection(NativeMethods.RapiInstance());
     }
     public unsafe int GetLastDeviceError()
     {
-      return Module1.RapiGetLastDeviceError(Module1.RapiInstance());
+      return NativeMethods.RapiGetLastDeviceError(NativeMethods.RapiInstance());
     }
     public unsafe int GetLastRAPIError()
     {
-      return Module1.RapiGetLastRAPIError(Module1.RapiInstance());
+      return NativeMethods.RapiGetLastRAPIError(NativeMethods.RapiInstance());
     }
     [return: MarshalAs(UnmanagedType.U1)]
     public unsafe bool GetScreenDimensions(int* rnWidth, int* rnHeight)
     {
       // The native call writes the width and height through these pointers, so both must point to
       // writable ints.
-      return Module1.RapiGetScreenDimensions(Module1.RapiInstance(), rnWidth, rnHeight);
+      return NativeMethods.RapiGetScreenDimensions(NativeMethods.RapiInstance(), rnWidth, rnHeight);
     }
     public static unsafe implicit operator DILib.Rapi*(Rapi arg)
     {
       // Hands out the native instance behind RapiInstance(), not an object owned by this wrapper.
-      return Module1.RapiInstance();
+      return NativeMethods.RapiInstance();
     }
     protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
     {
@@ -665,13 +665,13 @@ namespace DILibClr
       /// </summary>
       public unsafe ProcessInfo()
       {
-        m_pstcProcInf = (DIProcessInfo*)Module1.@new(552u);
+        m_pstcProcInf = (DIProcessInfo*)NativeMethods.@new(552u);
       }
       private unsafe void FreeNative()
       {
         // Releases the native struct with the native delete, so the pointer must come from the
         // matching native new.
-        Module1.delete(m_pstcProcInf);
+        NativeMethods.delete(m_pstcProcInf);
         m_pstcProcInf = null;
       }
       protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -739,7 +739,7 @@ namespace DILibClr
           {
             // At most 255 chars are copied, leaving the 256-char ExeFile field room for its
             // terminator, which keeps writes below offset 544.
-            Module1.wcsncpy_s((char*)((byte*)m_pstcProcInf + 32), 256u, tchar, 255u);
+            NativeMethods.wcsncpy_s((char*)((byte*)m_pstcProcInf + 32), 256u, tchar, 255u);
           }
         }
       }
@@ -766,13 +766,13 @@ namespace DILibClr
       /// </summary>
       public unsafe SpawnInfo()
       {
-        m_pstcInf = (DISpawnInfo*)Module1.@new(652u);
+        m_pstcInf = (DISpawnInfo*)NativeMethods.@new(652u);
       }
       private unsafe void FreeNative()
       {
         // Releases the native struct with the native delete, so the pointer must come from the
         // matching native new.
-        Module1.delete(m_pstcInf);
+        NativeMethods.delete(m_pstcInf);
         m_pstcInf = null;
       }
       protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -813,7 +813,7 @@ namespace DILibClr
           {
             // At most 255 chars are copied, leaving the 256-char ExePath field at offset 140 room
             // for its terminator.
-            Module1.wcsncpy_s((char*)((byte*)m_pstcInf + 140), 256u, tchar, 255u);
+            NativeMethods.wcsncpy_s((char*)((byte*)m_pstcInf + 140), 256u, tchar, 255u);
           }
         }
       }
@@ -829,12 +829,12 @@ namespace DILibClr
       /// </summary>
       public unsafe WinInfo()
       {
-        m_pstcWinInfo = (DIWinInfo*)Module1.@new(520u);
+        m_pstcWinInfo = (DIWinInfo*)NativeMethods.@new(520u);
       }
       private unsafe void FreeNative()
       {
         // Frees the buffer allocated in the constructor with the matching native delete.
-        Module1.delete(m_pstcWinInfo);
+        NativeMethods.delete(m_pstcWinInfo);
         m_pstcWinInfo = null;
       }
       protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -870,7 +870,7 @@ namespace DILibClr
           {
             // At most 255 chars are copied, leaving room for the terminator in the 256-char label
             // field that starts at offset 8 and runs to byte 520.
-            Module1.wcsncpy_s((char*)((byte*)m_pstcWinInfo + 8), 256u, tchar, 255u);
+            NativeMethods.wcsncpy_s((char*)((byte*)m_pstcWinInfo + 8), 256u, tchar, 255u);
           }
         }
       }

@@ -8,7 +8,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 
-public static unsafe class Module1
+public static unsafe class NativeMethods
 {
     #region Constants
 
