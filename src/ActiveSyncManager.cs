@@ -166,18 +166,14 @@ namespace DILibClr
             /// </summary>
             public unsafe TimeZoneInf (string strZoneLabel, _TIME_ZONE_INFORMATION* rstcTzi)
             {
-                _SYSTEMTIME* pTm ;
-
                 strLabel = strZoneLabel;
                 nBias = rstcTzi -> Bias;
                 // new string(char*) reads up to the first null character.
                 strStandardName = new string (rstcTzi -> StandardName);
-                pTm = & (rstcTzi -> StandardDate);
-                stcStandardDate = new SystemTime (pTm);
+                stcStandardDate = new SystemTime (& (rstcTzi -> StandardDate));
                 nStandardBias = rstcTzi -> StandardBias;
                 strDaylightName = new string (rstcTzi -> DaylightName);
-                pTm = &     (rstcTzi -> DaylightDate);
-                stcDaylightDate = new SystemTime (pTm);
+                stcDaylightDate = new SystemTime (& (rstcTzi -> DaylightDate));
                 nDaylightBias = rstcTzi -> DaylightBias;
             }
 
