@@ -254,7 +254,6 @@ namespace DILibClr
             clsBmp      = null;
             clsBmpOut   = null;
             clsG        = null;
-            clsImage    = null;
 
             if (CaptureScreen (out abyImage))
             {

@@ -18,7 +18,6 @@ namespace DILibClr
             Byte[]          abyImage = null;
 
             clsStream   = null;
-            abyImage    = null;
             
             if (clsImage != null)
             {
